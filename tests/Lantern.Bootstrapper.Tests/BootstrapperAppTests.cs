@@ -57,9 +57,9 @@ public sealed class BootstrapperAppTests : IDisposable
     }
 
     [Theory]
-    [InlineData("n\n", 0, 1)]
-    [InlineData("y\n", 0, 2)]
-    public async Task ExistingInstallIsReinstalledOnlyOnYes(string answer, int expectedExit, int expectedRequests)
+    [InlineData("n\n", 1)]
+    [InlineData("y\n", 2)]
+    public async Task ExistingInstallIsReinstalledOnlyOnYes(string answer, int expectedRequests)
     {
         Directory.CreateDirectory(AgentDir);
         File.WriteAllText(Path.Combine(AgentDir, "device-uuid"), " 1234-abcd\n");
@@ -67,7 +67,7 @@ public sealed class BootstrapperAppTests : IDisposable
 
         var (exitCode, server) = await RunAsync();
 
-        Assert.Equal(expectedExit, exitCode);
+        Assert.Equal(0, exitCode);
         Assert.Equal(expectedRequests, server.Requests.Count);
         Assert.Equal("?uuid=1234-abcd", server.Requests[0].Query);
         Assert.Equal(expectedRequests == 2, File.Exists(Path.Combine(AgentDir, "install.env")));
