@@ -1,8 +1,3 @@
-using System.Net;
-using System.Net.Http.Headers;
-using System.Runtime.Versioning;
-using Microsoft.Win32;
-
 namespace Lantern.Bootstrapper;
 
 // Asks the Lantern server, before anything is downloaded or installed,
